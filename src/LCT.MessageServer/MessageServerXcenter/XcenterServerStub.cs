@@ -114,11 +114,9 @@ namespace LCT.Service.MessageServerXcenter
             //解决vista以上版本，拒绝访问问题
             AllowMeesageForVistaAbove();
             _bTeminate = false;
-            ThreadStart ts = new ThreadStart(NotifyThreadFun);
-            ThreadStart ts2 = new ThreadStart(RequestThreadFun);
-            _sendThread = new Thread(ts2);
+            _sendThread = new Thread(RequestThreadFun);
             _sendThread.IsBackground = true;
-            _notifyThread = new Thread(ts);
+            _notifyThread = new Thread(NotifyThreadFun);
             _notifyThread.IsBackground = true;
             _notifyThread.Start();
             _sendThread.Start();
