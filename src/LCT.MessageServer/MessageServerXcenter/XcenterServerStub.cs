@@ -75,7 +75,7 @@ namespace LCT.Service.MessageServerXcenter
             {
                 return;
             }
-            ChangeWindowMessageFilter((uint)XcenterMessageAPI.XCENTERID, MSGFLT_ADD);
+            ChangeWindowMessageFilter(XcenterMessageAPI.XCENTERID, MSGFLT_ADD);
             foreach (var item in Enum.GetValues(typeof(XcenterMessageType)))
             {
                 ChangeWindowMessageFilter((uint)(XcenterMessageType)item, MSGFLT_ADD);
